@@ -1,0 +1,2 @@
+puts "Hello, world!"
+puts "Ruby, by way of C."
