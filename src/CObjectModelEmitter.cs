@@ -84,11 +84,11 @@ public static class CObjectModelEmitter
                     var implementation = FindImplementation(item, requiredMethod);
                     // Each thunk is static and named Class_Interface_method, so two interfaces
                     // with the same method name on one class do not collide.
-                    output.Append("static ").Append(requiredMethod.ReturnType).Append(' ').Append(item.Name).Append('_').Append(interfaceName).Append('_').Append(requiredMethod.Name).Append("(void *instance")
+                    output.Append("static ").Append(requiredMethod.ReturnType).Append(' ').Append(item.Name).Append('_').Append(interfaceName).Append('_').Append(requiredMethod.Name).Append("(void *self")
                         .Append(FormatParameters(requiredMethod.Parameters)).AppendLine(") {");
                     // The thunk casts the void * receiver back to the class type and forwards
                     // arguments by the interface's parameter names.
-                    var call = $"{item.Name}_{implementation.Name}(({item.Name} *)instance{FormatArguments(requiredMethod.Parameters)})";
+                    var call = $"{item.Name}_{implementation.Name}(({item.Name} *)self{FormatArguments(requiredMethod.Parameters)})";
                     output.Append("    ");
                     // A void function may not return an expression, so return is added only for
                     // non-void results.
@@ -152,7 +152,7 @@ public static class CObjectModelEmitter
             foreach (var parameter in method.Parameters)
             {
                 ValidateType(parameter.Type); ValidateIdentifier(parameter.Name, "parameter");
-                // self is reserved because every class function already takes a self parameter.
+                // self is reserved because every class function and thunk already takes a self parameter.
                 if (parameter.Name == "self" || !parameterNames.Add(parameter.Name)) throw new ArgumentException($"Duplicate or reserved parameter name '{parameter.Name}' in '{owner}.{method.Name}'.");
             }
             // Interface methods also pass through here, so an empty body is allowed; only null is

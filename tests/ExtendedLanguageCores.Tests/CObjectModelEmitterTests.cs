@@ -2,7 +2,7 @@ namespace ExtendedLanguageCores.Tests;
 
 public class CObjectModelEmitterTests
 {
-    private static readonly CObjectInterface Shape = new("Shape", [new("int", "area", [new("int", "scale")], string.Empty)]);
+    private static readonly CObjectInterface Shape = new("Shape", [new("int", "area", [new("int", "instance")], string.Empty)]);
 
     private static CObjectClass Rectangle(params string[] interfaces) => new(
         "Rectangle",
