@@ -126,14 +126,15 @@ internal static class DObjectModelTranslator
             [declaredMethod],
             [interfaceName]);
         var support = CObjectModelEmitter.Emit([interfaceDeclaration], [classDeclaration]);
-        var variable = main.Groups["variable"].Value;
+        // The d_ prefix keeps the D variable apart from the C names in main, such as object and result.
+        var variable = "d_" + main.Groups["variable"].Value;
         // Exit status 1 if writing stdout failed, so a lost result is not reported as success.
         // Square(3).scaled(2) prints 6.
         return support + "\n#include <stdio.h>\n\nint main(void)\n{\n" +
             $"    {className} {variable} = {{ .{fieldName} = {main.Groups["value"].Value} }};\n" +
             $"    {interfaceName} object = {className}_as_{interfaceName}(&{variable});\n" +
             $"    int result = object.vtable->{declaredMethod.Name}(object.instance, {main.Groups["argument"].Value});\n" +
-            "    printf(\"%d\\n\", result);\n    return ferror(stdout) ? 1 : 0;\n}\n";
+            "    printf(\"%d\\n\", result);\n    return fflush(stdout) != 0 || ferror(stdout) ? 1 : 0;\n}\n";
     }
 
     private static string RemoveWhitespace(string value) => new(value.Where(character => !char.IsWhiteSpace(character)).ToArray());

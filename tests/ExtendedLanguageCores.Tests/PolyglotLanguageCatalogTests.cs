@@ -17,9 +17,11 @@ public class PolyglotLanguageCatalogTests
     public void ManualExamplePrintsHelloWorld(string id) =>
         Assert.Equal(("Hello, world!\n", 0), CProgram.Run(Core(id).GenerateC(ManualExamples(id)[0])));
 
-    [Fact]
-    public void DClassSubsetExampleDispatchesThroughTheInterface() =>
-        Assert.Equal(("6\n", 0), CProgram.Run(Core("d").GenerateC(ManualExamples("d")[1])));
+    [Theory]
+    [InlineData("square")]
+    [InlineData("result")]
+    public void DClassSubsetExampleDispatchesThroughTheInterface(string variable) =>
+        Assert.Equal(("6\n", 0), CProgram.Run(Core("d").GenerateC(ManualExamples("d")[1].Replace("square", variable, StringComparison.Ordinal))));
 
     [Fact]
     public void PrintStatementsGiveOneLineEachWithDecodedEscapes() =>
