@@ -45,9 +45,10 @@ public sealed class PolyglotLanguageCore(PolyglotLanguageDefinition definition) 
             return GenerateBefunge(source);
         }
 
-        // Sources that mention both "interface" and "class" go to the object-model translator. All
-        // other D text must fit the single-print wrapper below.
-        if (definition.Id == "d" && source.Contains("interface", StringComparison.Ordinal) && source.Contains("class", StringComparison.Ordinal))
+        // Sources that mention both "interface" and "class" and print no string literal go to the
+        // object-model translator. All other D text must fit the single-print wrapper below.
+        if (definition.Id == "d" && source.Contains("interface", StringComparison.Ordinal) && source.Contains("class", StringComparison.Ordinal)
+            && !definition.PrintPattern.IsMatch(source))
         {
             return DObjectModelTranslator.Translate(source);
         }
@@ -188,7 +189,7 @@ public sealed class PolyglotLanguageCore(PolyglotLanguageDefinition definition) 
         }
 
         // A failed write to stdout turns into exit status 1.
-        builder.AppendLine("    return ferror(stdout) ? 1 : 0;");
+        builder.AppendLine("    return fflush(stdout) != 0 || ferror(stdout) ? 1 : 0;");
         builder.AppendLine("}");
         return builder.ToString();
     }
@@ -200,8 +201,9 @@ public sealed class PolyglotLanguageCore(PolyglotLanguageDefinition definition) 
         // as an independent statement stream.
         string[] lines = source.Replace("\r", string.Empty, StringComparison.Ordinal).Split('\n');
         // Carriage returns were stripped first, so CRLF files are measured by visible columns.
-        // Tabs and other control characters fall outside 32..126 and are rejected.
-        if (lines.Length > 25 || lines.Any(line => line.Length > 80 || line.Any(character => character < 32 || character > 126)))
+        // Tabs and other control characters fall outside 32..126 and are rejected. A final line
+        // break ends the last row rather than starting a 26th.
+        if (lines.Length > (lines[^1].Length == 0 ? 26 : 25) || lines.Any(line => line.Length > 80 || line.Any(character => character < 32 || character > 126)))
         {
             throw new LanguageSyntaxException(new("The Befunge-93 playfield is limited to 80 printable ASCII columns by 25 rows.", 1, 1));
         }
@@ -243,7 +245,7 @@ public sealed class PolyglotLanguageCore(PolyglotLanguageDefinition definition) 
             .AppendLine("            case '\\\\': if (sp < 2) return 1; { int t=stack[sp]; stack[sp]=stack[sp-1]; stack[sp-1]=t; } break; case '$': if (sp < 1) return 1; --sp; break;")
             .AppendLine("            case '.': if (sp < 1) return 1; printf(\"%d \", stack[sp--]); break; case ',': if (sp < 1) return 1; putchar((unsigned char)stack[sp--]); break; case '\"': string_mode=1; break;")
             .AppendLine("            case '&': { if (sp >= 4095) return 1; int n=0; if (scanf(\"%d\", &n)!=1) n=0; stack[++sp]=n; break; } case '~': if (sp >= 4095) return 1; stack[++sp]=getchar(); break;")
-            .AppendLine("            case '#': x=(x+dx+80)%80; y=(y+dy+25)%25; break; case '@': return ferror(stdout) ? 1 : 0; default: break;")
+            .AppendLine("            case '#': x=(x+dx+80)%80; y=(y+dy+25)%25; break; case '@': return fflush(stdout) != 0 || ferror(stdout) ? 1 : 0; default: break;")
             .AppendLine("        } }")
             .AppendLine("        x=(x+dx+80)%80; y=(y+dy+25)%25;")
             .AppendLine("    }")
