@@ -77,8 +77,8 @@ internal static class DObjectModelTranslator
         if (RemoveWhitespace(interfaceMatch.Groups["body"].Value) != RemoveWhitespace(interfaceMethodMatch.Value))
             throw Unsupported("The interface must contain exactly the implemented int method signature.");
 
-        // Remove all accepted declarations from a shallow copy; any leftover statement falls outside the MVP.
-        foreach (var member in fieldMatches.Cast<Match>().Append(methodMatch).Append(constructorMatch).OrderByDescending(match => match.Index))
+        // Remove all accepted declarations from a shallow copy; any leftover statement falls outside the subset.
+        foreach (var member in fieldMatches.Append(methodMatch).Append(constructorMatch).OrderByDescending(match => match.Index))
             classBody = classBody.Remove(member.Index, member.Length);
         // Removal happens from the highest index down so earlier match offsets stay valid after
         // each cut.
