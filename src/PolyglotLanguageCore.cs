@@ -138,7 +138,6 @@ public sealed class PolyglotLanguageCore(PolyglotLanguageDefinition definition) 
         // Loop brackets are paired with a stack. A ']' with nothing open fails at once, and any
         // '[' still open at the end fails on the innermost one.
         var matching = new Stack<int>();
-        var branches = new int[program.Length];
         for (int i = 0; i < program.Length; i++)
         {
             if (program[i] == '[')
@@ -152,9 +151,7 @@ public sealed class PolyglotLanguageCore(PolyglotLanguageDefinition definition) 
                     throw new LanguageSyntaxException(new("Unmatched ']' loop terminator.", 1, i + 1));
                 }
 
-                int open = matching.Pop();
-                branches[open] = i;
-                branches[i] = open;
+                matching.Pop();
             }
         }
 
